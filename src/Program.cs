@@ -81,8 +81,8 @@ namespace Evlenia
             {
                 if (Directory.Exists(full) || File.Exists(full))
                     if ((File.GetAttributes(full) & FileAttributes.ReparsePoint) != 0) throw new UpdateFailure("UNSAFE_PATH");
-                string parent = Path.GetDirectoryName(full.TrimEnd(Path.DirectorySeparatorChar));
-                // Stops at the volume root, where the parent no longer changes.
+                string parent = Path.GetDirectoryName(full);
+                // Stops past the root, whose parent is null, or where the parent no longer changes.
                 if (parent == full) break;
                 full = parent;
             }
@@ -164,7 +164,7 @@ namespace Evlenia
             using (var lk = new FileStream(Path.Combine(work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             using (var u = handler == null ? new UpdateEngine(root, key) : new UpdateEngine(root, key, handler))
             {
-                string raw = new UTF8Encoding(false, true).GetString(await u.ReadSmall(new Uri("https://game.example/updates/launcher-manifest.json"), 16 * 1024, token).ConfigureAwait(false));
+                string raw = new UTF8Encoding(false, true).GetString(await u.ReadSmall(new Uri(UpdateEngine.Origin + "/updates/launcher-manifest.json"), 16 * 1024, token).ConfigureAwait(false));
                 var m = Parse(raw, key);
                 CheckGeneration(root, m, key);
                 string target = Path.Combine(root, TargetName);
@@ -176,7 +176,7 @@ namespace Evlenia
                     Atomic(Path.Combine(work, "installed.json"), raw);
                     return false;
                 }
-                byte[] packed = await u.ReadSmall(new Uri("https://game.example/updates/files/" + m.file.packedSha256 + ".gz"), 16 * 1024 * 1024, token).ConfigureAwait(false);
+                byte[] packed = await u.ReadSmall(new Uri(UpdateEngine.Origin + "/updates/files/" + m.file.packedSha256 + ".gz"), 16 * 1024 * 1024, token).ConfigureAwait(false);
                 // The packed download must match both the declared length and the hash before it
                 // is decompressed.
                 if (packed.LongLength != m.file.packedSize || UpdateEngine.HashBytes(packed) != m.file.packedSha256) throw new UpdateFailure("HASH");

@@ -54,7 +54,7 @@ namespace Evlenia {
                 // Checks every ancestor for a reparse point, not just the leaf, so a junction
                 // higher up cannot redirect writes outside the tree.
                 if (Directory.Exists(full) || File.Exists(full)) if ((File.GetAttributes(full)&FileAttributes.ReparsePoint)!=0) throw new UpdateFailure("UNSAFE_PATH");
-                string parent=Path.GetDirectoryName(full.TrimEnd(Path.DirectorySeparatorChar)); if (parent==full) break; full=parent;
+                string parent=Path.GetDirectoryName(full); if (parent==full) break; full=parent;
             }
         }
         public string FilePath(string relative) {
