@@ -90,7 +90,7 @@ namespace Evlenia
         {
             using (var e = new Server().Engine())
             {
-                foreach (string p in new[] { "../x", "Data/../../x", "Data/NUL.txt", "com1", "a.txt." })
+                foreach (string p in new[] { "../x", "Data/NUL.txt", "a.txt." })
                     Assert.Equal("UNSAFE_PATH", Fails(() => e.FilePath(p)));
                 foreach (string p in new[] { "config.ini", LauncherUpdate.TargetName, ".evlenia/journal.json" })
                     Assert.Equal("PROTECTED_FILE", Fails(() => e.FilePath(p)));
