@@ -27,8 +27,6 @@ namespace Evlenia
             using (var e = s.Engine()) return e.UpdateAsync(reports, CancellationToken.None, false).GetAwaiter().GetResult();
         }
 
-        static string Fails(Action a) { return Assert.Throws<UpdateFailure>(a).Code; }
-
         [Fact]
         public void UpdateReplacesChangedAndMissingFilesOnly()
         {
@@ -77,11 +75,11 @@ namespace Evlenia
         public void ManifestMustBeSignedAndComplete()
         {
             GameFile[] f; var s = Release(out f);
-            using (var e = new UpdateEngine(s.Root, new Server().Key, s)) Assert.Equal("SIGNATURE", Fails(() => e.ParseEnvelope(s.Sign(new ReleaseManifest { schema = 1, release = "r", generation = 1, files = f.ToList() }))));
+            using (var e = new UpdateEngine(s.Root, new Server().Key, s)) Assert.Equal("SIGNATURE", Server.Fails(() => e.ParseEnvelope(s.Sign(new ReleaseManifest { schema = 1, release = "r", generation = 1, files = f.ToList() }))));
             using (var e = s.Engine())
             {
-                Assert.Equal("MANIFEST", Fails(() => e.ParseEnvelope(s.Sign(new ReleaseManifest { schema = 1, release = "r", generation = 1, files = f.Skip(1).ToList() }))));
-                Assert.Equal("MANIFEST", Fails(() => e.ParseEnvelope(s.Sign(new ReleaseManifest { schema = 1, release = "r", generation = 1, files = f.Where(x => x.path != Info).ToList() }))));
+                Assert.Equal("MANIFEST", Server.Fails(() => e.ParseEnvelope(s.Sign(new ReleaseManifest { schema = 1, release = "r", generation = 1, files = f.Skip(1).ToList() }))));
+                Assert.Equal("MANIFEST", Server.Fails(() => e.ParseEnvelope(s.Sign(new ReleaseManifest { schema = 1, release = "r", generation = 1, files = f.Where(x => x.path != Info).ToList() }))));
             }
         }
 
@@ -91,9 +89,9 @@ namespace Evlenia
             using (var e = new Server().Engine())
             {
                 foreach (string p in new[] { "../x", "Data/NUL.txt", "a.txt." })
-                    Assert.Equal("UNSAFE_PATH", Fails(() => e.FilePath(p)));
+                    Assert.Equal("UNSAFE_PATH", Server.Fails(() => e.FilePath(p)));
                 foreach (string p in new[] { "config.ini", LauncherUpdate.TargetName, ".evlenia/journal.json" })
-                    Assert.Equal("PROTECTED_FILE", Fails(() => e.FilePath(p)));
+                    Assert.Equal("PROTECTED_FILE", Server.Fails(() => e.FilePath(p)));
                 Assert.EndsWith(Path.Combine("Data", "Local", "MainInfo.bmd"), e.FilePath(Info));
             }
         }
@@ -104,8 +102,8 @@ namespace Evlenia
             GameFile[] f; var s = Release(out f);
             Update(s);
             s.Game(9, f);
-            Assert.Equal("OLD_RELEASE", Fails(() => Update(s)));
-            using (var e = s.Engine()) Assert.Equal("OLD_RELEASE", Fails(() => e.VerifyRunningAsync(null, CancellationToken.None).GetAwaiter().GetResult()));
+            Assert.Equal("OLD_RELEASE", Server.Fails(() => Update(s)));
+            using (var e = s.Engine()) Assert.Equal("OLD_RELEASE", Server.Fails(() => e.VerifyRunningAsync(null, CancellationToken.None).GetAwaiter().GetResult()));
         }
 
         [Fact]
@@ -115,11 +113,11 @@ namespace Evlenia
             byte[] body = s.Bodies[Server.FileUrl(f[1])];
             byte[] flipped = (byte[])body.Clone(); flipped[flipped.Length - 5] ^= 1;
             s.Bodies[Server.FileUrl(f[1])] = flipped;
-            Assert.Equal("HASH", Fails(() => Update(s)));
+            Assert.Equal("HASH", Server.Fails(() => Update(s)));
             s.Bodies[Server.FileUrl(f[1])] = body.Concat(new byte[1]).ToArray();
-            Assert.Equal("DOWNLOAD", Fails(() => Update(s)));
+            Assert.Equal("DOWNLOAD", Server.Fails(() => Update(s)));
             s.Bodies.Remove(Server.FileUrl(f[1]));
-            Assert.Equal("NETWORK", Fails(() => Update(s)));
+            Assert.Equal("NETWORK", Server.Fails(() => Update(s)));
             Assert.Equal("main v1", s.Read("Main.exe"));
             Assert.False(File.Exists(Path.Combine(s.Root, Info)));
         }

@@ -66,17 +66,17 @@ namespace Evlenia
         {
             var s = Released(New, Generation);
             var good = s.Publish(LauncherUpdate.TargetName, New);
-            Assert.Equal("SIGNATURE", Assert.Throws<UpdateFailure>(() => LauncherUpdate.Parse(s.Sign(new LauncherRelease { schema = 1, generation = Generation, version = "v", file = good }), new Server().Key)).Code);
+            Assert.Equal("SIGNATURE", Server.Fails(() => LauncherUpdate.Parse(s.Sign(new LauncherRelease { schema = 1, generation = Generation, version = "v", file = good }), new Server().Key)));
             var renamed = s.Publish("Other.exe", New);
-            Assert.Equal("MANIFEST", Assert.Throws<UpdateFailure>(() => LauncherUpdate.Parse(s.Sign(new LauncherRelease { schema = 1, generation = Generation, version = "v", file = renamed }), s.Key)).Code);
-            Assert.Equal("MANIFEST", Assert.Throws<UpdateFailure>(() => LauncherUpdate.Parse(s.Sign(new LauncherRelease { schema = 1, generation = LauncherUpdate.MinimumGeneration - 1, version = "v", file = good }), s.Key)).Code);
+            Assert.Equal("MANIFEST", Server.Fails(() => LauncherUpdate.Parse(s.Sign(new LauncherRelease { schema = 1, generation = Generation, version = "v", file = renamed }), s.Key)));
+            Assert.Equal("MANIFEST", Server.Fails(() => LauncherUpdate.Parse(s.Sign(new LauncherRelease { schema = 1, generation = LauncherUpdate.MinimumGeneration - 1, version = "v", file = good }), s.Key)));
 
             s.Write(LauncherUpdate.TargetName, New);
             Assert.False(Prepare(s));
             s.Launcher(Generation - 1, good);
-            Assert.Equal("OLD_RELEASE", Assert.Throws<UpdateFailure>(() => Prepare(s)).Code);
+            Assert.Equal("OLD_RELEASE", Server.Fails(() => Prepare(s)));
             s.Launcher(Generation, s.Publish(LauncherUpdate.TargetName, Old));
-            Assert.Equal("OLD_RELEASE", Assert.Throws<UpdateFailure>(() => Prepare(s)).Code);
+            Assert.Equal("OLD_RELEASE", Server.Fails(() => Prepare(s)));
         }
     }
 }

@@ -36,6 +36,8 @@ namespace Evlenia
             return new JavaScriptSerializer().Serialize(new SignedEnvelope { payload = Convert.ToBase64String(p), signature = Convert.ToBase64String(rsa.SignData(p, CryptoConfig.MapNameToOID("SHA256"))) });
         }
 
+        public static string Fails(Action a) { return Xunit.Assert.Throws<UpdateFailure>(a).Code; }
+
         public static string FileUrl(GameFile f) { return UpdateEngine.Origin + "/updates/files/" + f.packedSha256 + ".gz"; }
 
         public GameFile Publish(string path, string text) { return Publish(path, Encoding.UTF8.GetBytes(text)); }
