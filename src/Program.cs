@@ -279,16 +279,20 @@ namespace Evlenia
             if (watched != null)
                 using (watched)
                 {
-                    DateTime currentStart = watched.StartTime;
+                    // A parent that exits right after the lookup has no start time left to read,
+                    // and is then left like one with a different start time.
+                    long currentStart = 0;
+                    try { currentStart = watched.StartTime.ToUniversalTime().Ticks; } catch (InvalidOperationException) {}
                     // A different start time means the id now belongs to another process. That
                     // process is neither checked nor waited for.
-                    if (currentStart.ToUniversalTime().Ticks == started)
+                    if (currentStart == started)
                     {
                         string installedPath = Path.Combine(root, TargetName);
                         // The watched process must be the installed launcher or TalviZo.exe in the
-                        // same root.
-                        string actualPath = watched.MainModule.FileName;
-                        if (!actualPath.Equals(installedPath, StringComparison.OrdinalIgnoreCase)
+                        // same root. One that has exited since holds nothing open and is let go.
+                        string actualPath = null;
+                        try { actualPath = watched.MainModule.FileName; } catch (InvalidOperationException) {}
+                        if (actualPath != null && !actualPath.Equals(installedPath, StringComparison.OrdinalIgnoreCase)
                             && !actualPath.Equals(Path.Combine(root, "TalviZo.exe"), StringComparison.OrdinalIgnoreCase))
                             throw new UpdateFailure("UNSAFE_PATH");
                         // The installed executable cannot be replaced while the old launcher holds
@@ -322,6 +326,9 @@ namespace Evlenia
                 // With 300 polls of 100 ms, the new launcher has about 30 seconds to acknowledge.
                 for (int i = 0; i < 300; i++)
                 {
+                    // Exit is read before the ack file, so a launcher that acknowledges and exits
+                    // within one poll is not taken for one that exited without acknowledging.
+                    bool exited = child.HasExited;
                     // The new launcher writes the hash of its own executable into the ack file. A
                     // match proves the running process is the new build and not a stale one. Only
                     // then is the release recorded as installed.
@@ -334,7 +341,7 @@ namespace Evlenia
                     // If the new launcher exits without acknowledging, the previous launcher is
                     // restored. It is started with a flag so it does not immediately try the same
                     // update again.
-                    if (child.HasExited)
+                    if (exited)
                     {
                         string previous = Path.Combine(work, "previous-launcher.exe");
                         if (File.Exists(previous))
