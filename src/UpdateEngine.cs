@@ -63,7 +63,7 @@ namespace Evlenia {
             // Windows drops trailing spaces and dots from names, so "a.txt." would alias "a.txt".
             // Such names, device names, control characters and empty or dot segments are all
             // refused.
-            foreach (string part in parts) if (String.IsNullOrEmpty(part) || part=="." || part=="..".ToString() || part.TrimEnd(' ','.')!=part || part.IndexOfAny(Path.GetInvalidFileNameChars())>=0 || part.Any(Char.IsControl) || DeviceName.IsMatch(part)) throw new UpdateFailure("UNSAFE_PATH");
+            foreach (string part in parts) if (String.IsNullOrEmpty(part) || part=="." || part==".." || part.TrimEnd(' ','.')!=part || part.IndexOfAny(Path.GetInvalidFileNameChars())>=0 || part.Any(Char.IsControl) || DeviceName.IsMatch(part)) throw new UpdateFailure("UNSAFE_PATH");
             string first=parts[0];
             // Only the first segment is checked, so these names are protected at the root of the
             // install only.
