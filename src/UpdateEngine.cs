@@ -92,7 +92,7 @@ namespace Evlenia {
                     // 18 bytes is the smallest possible gzip stream: a 10-byte header and an
                     // 8-byte trailer. Sizes are capped at 512 MiB per file.
                     if (f==null || !HashPattern.IsMatch(f.sha256 ?? "") || !HashPattern.IsMatch(f.packedSha256 ?? "") || f.size<0 || f.size>512L*1024*1024 || f.packedSize<18 || f.packedSize>512L*1024*1024) throw new UpdateFailure("MANIFEST");
-                    this.FilePath(f.path);
+                    FilePath(f.path);
                     // Duplicates are compared case-insensitively because two paths differing only
                     // in case name the same file on Windows. Without this, one entry could
                     // overwrite another during apply.
@@ -135,8 +135,8 @@ namespace Evlenia {
             // reports RUNNING so the launcher waits for the game and then runs UpdateAsync, which
             // calls Recover first.
             if (File.Exists(InternalPath("journal.json"))) throw new UpdateFailure("RUNNING");
-            var manifest=ParseEnvelope(await this.FetchManifest(token).ConfigureAwait(false));
-            string installed=this.InternalPath("installed-manifest.json");
+            var manifest=ParseEnvelope(await FetchManifest(token).ConfigureAwait(false));
+            string installed=InternalPath("installed-manifest.json");
             // A signed but older manifest is refused, so a replayed earlier release cannot roll
             // the install back. An equal generation is accepted.
             if (File.Exists(installed) && manifest.generation<ParseEnvelope(File.ReadAllText(installed)).generation) throw new UpdateFailure("OLD_RELEASE");
@@ -202,9 +202,9 @@ namespace Evlenia {
         public async Task<ReleaseManifest> UpdateAsync(IProgress<UpdateProgress> progress, CancellationToken token, bool repair) {
             Recover();
             Progress(progress, "manifest", 1, "", 0, 0, 0, 0);
-            var envelope=await this.FetchManifest(token).ConfigureAwait(false);
+            var envelope=await FetchManifest(token).ConfigureAwait(false);
             var manifest=ParseEnvelope(envelope);
-            string installed=this.InternalPath("installed-manifest.json");
+            string installed=InternalPath("installed-manifest.json");
             if (File.Exists(installed)) {
                 var previous=ParseEnvelope(File.ReadAllText(installed));
                 // This is the same downgrade check as in VerifyRunningAsync. The installed
@@ -254,7 +254,7 @@ namespace Evlenia {
                                     // The download phase spans 25–85 percent, weighted by packed
                                     // bytes. Math.Max avoids dividing by zero when nothing needs
                                     // fetching.
-                                    if (clock.ElapsedMilliseconds>90) { this.Progress(progress, "download", 25+60.0*(downloaded+got)/Math.Max(1,downloadTotal), file.path, checkedCount, changed.Count, downloaded+got, downloadTotal); clock.Restart(); }
+                                    if (clock.ElapsedMilliseconds>90) { Progress(progress, "download", 25+60.0*(downloaded+got)/Math.Max(1,downloadTotal), file.path, checkedCount, changed.Count, downloaded+got, downloadTotal); clock.Restart(); }
                                 }
                                 if (got!=file.packedSize) throw new UpdateFailure("DOWNLOAD");
                             }
