@@ -67,7 +67,7 @@ namespace Evlenia {
             string first=parts[0];
             // Only the first segment is checked, so these names are protected at the root of the
             // install only.
-            if (first.Equals(".evlenia", StringComparison.OrdinalIgnoreCase) || first.Equals("config.ini", StringComparison.OrdinalIgnoreCase) || first.Equals("EvleniaMuLauncher.exe", StringComparison.OrdinalIgnoreCase) || first.Equals("README-PATCH.txt", StringComparison.OrdinalIgnoreCase)) throw new UpdateFailure("PROTECTED_FILE");
+            if (first.Equals(".evlenia", StringComparison.OrdinalIgnoreCase) || first.Equals("config.ini", StringComparison.OrdinalIgnoreCase) || first.Equals(LauncherUpdate.TargetName, StringComparison.OrdinalIgnoreCase) || first.Equals("README-PATCH.txt", StringComparison.OrdinalIgnoreCase)) throw new UpdateFailure("PROTECTED_FILE");
             string full=Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             // This is a final containment check after normalisation, in case a segment rule is
             // ever loosened.
