@@ -68,10 +68,10 @@ namespace Evlenia
         public const string TargetName = "EvleniaMuLauncher.exe";
         public const long MinimumGeneration = 1789210000L;
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 };
-        static readonly Regex Hash = new Regex("^[a-f0-9]{64}$");
+        static readonly Regex HashPattern = new Regex("^[a-f0-9]{64}$");
 
         static string Work(string root) { return Path.Combine(root, ".evlenia", "launcher-update"); }
-        static void Safe(string path)
+        static void RejectLinks(string path)
         {
             string full = Path.GetFullPath(path);
             // Walks up through every existing ancestor of the path. A reparse point anywhere along
@@ -104,7 +104,7 @@ namespace Evlenia
                 // The file must be the launcher itself, with lowercase hex hashes and sizes kept
                 // within 16 MiB. The packed size has a floor of 18 bytes.
                 if (m == null || m.schema != 1 || m.generation < MinimumGeneration || String.IsNullOrEmpty(m.version) || m.version.Length > 64
-                    || m.file == null || m.file.path != TargetName || !Hash.IsMatch(m.file.sha256 ?? "") || !Hash.IsMatch(m.file.packedSha256 ?? "")
+                    || m.file == null || m.file.path != TargetName || !HashPattern.IsMatch(m.file.sha256 ?? "") || !HashPattern.IsMatch(m.file.packedSha256 ?? "")
                     || m.file.size < 1024 || m.file.size > 16L * 1024 * 1024 || m.file.packedSize < 18 || m.file.packedSize > 16L * 1024 * 1024)
                     throw new UpdateFailure("MANIFEST");
                 return m;
@@ -112,10 +112,10 @@ namespace Evlenia
             catch (UpdateFailure) { throw; }
             catch { throw new UpdateFailure("MANIFEST"); }
         }
-        static void Atomic(string path, string value)
+        static void AtomicText(string path, string value)
         {
             string tmp = path + ".new";
-            Safe(tmp);
+            RejectLinks(tmp);
             File.WriteAllText(tmp, value, new UTF8Encoding(false));
             // Writing to a .new file and then swapping means readers see either the old content or
             // the new, never a half-written file.
@@ -125,7 +125,7 @@ namespace Evlenia
 
         static string ReadManifest(string path)
         {
-            Safe(path);
+            RejectLinks(path);
             FileInfo info = new FileInfo(path);
             if (info.Length > 16 * 1024) throw new UpdateFailure("MANIFEST");
             return File.ReadAllText(path);
@@ -145,7 +145,7 @@ namespace Evlenia
 
         static void CheckFile(string file, GameFile expected)
         {
-            Safe(file);
+            RejectLinks(file);
             // Length is compared before hashing, so a file of the wrong size is rejected without
             // being read.
             if (!File.Exists(file) || new FileInfo(file).Length != expected.size || UpdateEngine.HashFile(file) != expected.sha256)
@@ -155,9 +155,9 @@ namespace Evlenia
 
         internal static async Task<bool> PrepareAsync(string root, string key, CancellationToken token, HttpMessageHandler handler)
         {
-            root = Path.GetFullPath(root); Safe(root);
+            root = Path.GetFullPath(root); RejectLinks(root);
             string work = Work(root);
-            Safe(work); Directory.CreateDirectory(work);
+            RejectLinks(work); Directory.CreateDirectory(work);
             // The lock file is opened with FileShare.None. This keeps this step and the worker's
             // apply step, which opens the same file, from running at the same time.
             using (var lk = new FileStream(Path.Combine(work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
@@ -167,12 +167,12 @@ namespace Evlenia
                 var m = Parse(raw, key);
                 CheckGeneration(root, m, key);
                 string target = Path.Combine(root, TargetName);
-                Safe(target);
+                RejectLinks(target);
                 // If the launcher on disk already matches, the manifest is recorded as installed
                 // and false means no update is needed.
                 if (File.Exists(target) && new FileInfo(target).Length == m.file.size && UpdateEngine.HashFile(target) == m.file.sha256)
                 {
-                    Atomic(Path.Combine(work, "installed.json"), raw);
+                    AtomicText(Path.Combine(work, "installed.json"), raw);
                     return false;
                 }
                 byte[] packed = await u.ReadSmall(new Uri(UpdateEngine.Origin + "/updates/files/" + m.file.packedSha256 + ".gz"), 16 * 1024 * 1024, token).ConfigureAwait(false);
@@ -183,7 +183,7 @@ namespace Evlenia
                 // moved only after verification, so an interrupted download never looks like a
                 // finished cache file.
                 string cached = Path.Combine(work, m.file.sha256 + ".exe"), tmp = cached + ".partial";
-                Safe(cached); Safe(tmp);
+                RejectLinks(cached); RejectLinks(tmp);
                 using (var ms = new MemoryStream(packed)) using (var gz = new GZipStream(ms, CompressionMode.Decompress)) using (var output = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     byte[] b = new byte[65536]; long total = 0;
@@ -197,7 +197,7 @@ namespace Evlenia
                 File.Move(tmp, cached);
                 // pending.json is written last, only after the cached executable has been
                 // verified.
-                Atomic(Path.Combine(work, "pending.json"), raw);
+                AtomicText(Path.Combine(work, "pending.json"), raw);
                 return true;
             }
         }
@@ -205,7 +205,7 @@ namespace Evlenia
         public static void StartWorker(string root, bool resumePlay)
         {
             string work = Work(root);
-            Safe(work);
+            RejectLinks(work);
             string copy = Path.Combine(work, "worker-" + Guid.NewGuid().ToString("N") + ".exe");
             File.Copy(Assembly.GetExecutingAssembly().Location, copy, false);
             // The worker copy must be byte-identical to the running executable before it is
@@ -227,8 +227,8 @@ namespace Evlenia
             // inside the work directory.
             if (!Regex.IsMatch(nonce ?? "", "^[a-f0-9]{32}$")) return;
             string work = Work(root);
-            Safe(work); Directory.CreateDirectory(work);
-            Atomic(Path.Combine(work, "ack-" + nonce + ".txt"), UpdateEngine.HashFile(Assembly.GetExecutingAssembly().Location));
+            RejectLinks(work); Directory.CreateDirectory(work);
+            AtomicText(Path.Combine(work, "ack-" + nonce + ".txt"), UpdateEngine.HashFile(Assembly.GetExecutingAssembly().Location));
         }
 
         internal static void InstallCandidate(string root, string key)
@@ -239,7 +239,7 @@ namespace Evlenia
             string target = Path.Combine(root, TargetName);
             string cached = Path.Combine(work, m.file.sha256 + ".exe");
             string previous = Path.Combine(work, "previous-launcher.exe");
-            Safe(target); Safe(previous);
+            RejectLinks(target); RejectLinks(previous);
             // If the target already holds the new hash, nothing is done. This keeps a retry after
             // a partial success harmless.
             if (File.Exists(target) && UpdateEngine.HashFile(target) == m.file.sha256) return;
@@ -269,7 +269,7 @@ namespace Evlenia
                 || !Path.GetFileName(Path.GetDirectoryName(work)).Equals(".evlenia", StringComparison.OrdinalIgnoreCase))
                 throw new UpdateFailure("UNSAFE_PATH");
             string root = Path.GetDirectoryName(Path.GetDirectoryName(work));
-            Safe(root); Safe(work);
+            RejectLinks(root); RejectLinks(work);
             int parent; long started;
             if (args.Length < 3 || !Int32.TryParse(args[1], out parent) || !Int64.TryParse(args[2], out started))
                 throw new UpdateFailure("MANIFEST");
@@ -333,7 +333,7 @@ namespace Evlenia
                     // then is the release recorded as installed.
                     if (File.Exists(ack) && File.ReadAllText(ack) == release.file.sha256)
                     {
-                        Atomic(Path.Combine(work, "installed.json"), raw);
+                        AtomicText(Path.Combine(work, "installed.json"), raw);
                         File.Delete(ack); File.Delete(Path.Combine(work, "pending.json"));
                         return 0;
                     }
