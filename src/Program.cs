@@ -160,7 +160,7 @@ namespace Evlenia
             RejectLinks(work); Directory.CreateDirectory(work);
             // The lock file is opened with FileShare.None. This keeps this step and the worker's
             // apply step, which opens the same file, from running at the same time.
-            using (var lk = new FileStream(Path.Combine(work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (var updateLock = new FileStream(Path.Combine(work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             using (var u = handler == null ? new UpdateEngine(root, key) : new UpdateEngine(root, key, handler))
             {
                 string raw = new UTF8Encoding(false, true).GetString(await u.ReadSmall(new Uri(UpdateEngine.Origin + "/updates/launcher-manifest.json"), 16 * 1024, token).ConfigureAwait(false));
@@ -299,7 +299,7 @@ namespace Evlenia
                         if (!watched.WaitForExit(60000)) throw new UpdateFailure("RUNNING");
                     }
                 }
-            using (var mutex = new FileStream(Path.Combine(work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (var updateLock = new FileStream(Path.Combine(work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             {
                 string raw = ReadManifest(Path.Combine(work, "pending.json"));
                 var release = Parse(raw, key);
